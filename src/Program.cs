@@ -173,6 +173,13 @@ namespace AusCmd
                         Console.WriteLine("Exception caught in AusCmd.exe:startNextSimulation() " + simex.Message);
                     }
                 }
+                else if (inpstr.Length <= 100)
+                {
+                    FLogWriter.WriteLine("Invalid file " + fname);
+                    Console.WriteLine("Invalid file " + fname);
+                    FScriptCount++;
+                    startNextSimulation();
+                }
             }
         }
 
