@@ -171,6 +171,8 @@ namespace AusCmd
                     catch (Exception simex)
                     {
                         Console.WriteLine("Exception caught in AusCmd.exe:startNextSimulation() " + simex.Message);
+                        FScriptCount++;
+                        startNextSimulation();
                     }
                 }
                 else if (inpstr.Length <= 100)
@@ -189,9 +191,16 @@ namespace AusCmd
             string inpstr = "";
             if (File.Exists(fileName))
             {
-                StreamReader SR = new StreamReader(fileName);
-                inpstr = SR.ReadToEnd();
-                SR.Close();
+                try
+                {
+                    StreamReader SR = new StreamReader(fileName);
+                    inpstr = SR.ReadToEnd();
+                    SR.Close();
+                }
+                catch (Exception)
+                {
+                    // an unreadable script is left empty, and so is reported as an invalid file
+                }
             }
             return inpstr;
         }
@@ -223,7 +232,8 @@ namespace AusCmd
             {
                 FSimRunning = false;
                 FTimer.Enabled = false;
-                if (procState == (int)TCMPSimBase.ProcessingStates.PS_Completed)
+                if (procState == (int)TCMPSimBase.ProcessingStates.PS_Completed
+                    || procState == (int)TCMPSimBase.ProcessingStates.PS_MaxTime)
                 {
                     if (FShowProgress)
                         Console.Write(" {0, 2}-{1, 2:d2}/{2, 2:d2}/{3, 4:d4}\r", FScriptCount + 1, dt.Day, dt.Month, dt.Year);

@@ -2,13 +2,14 @@
 // the time server's "start" and "finish" init values (yyyy/MM/dd) from the script and, in the background,
 // steps the simulated date one day at a time from start to finish. With tracing on it writes a line per
 // day to the trace file; a script whose dates are missing or unreadable ends in PS_Fatal, with the reason
-// written to the error log.
+// written to the error log. A script that is not well-formed XML can't be loaded: beginProcessing throws.
 using System;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 
 namespace PIEngineInt
 {
@@ -55,6 +56,7 @@ namespace PIEngineInt
         // Starts the run in the background and returns at once; the flag is not used by the stand-in.
         public void beginProcessing(string script, bool flag)
         {
+            XDocument.Parse(script);
             FRunning = true;
             Task.Run(() => run(script));
         }

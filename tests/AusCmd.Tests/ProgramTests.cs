@@ -78,12 +78,15 @@ namespace AusCmd.Tests
         }
 
         [Fact]
-        public void batchReportsAScriptTooShortToRunAndGoesOn()
+        public void batchReportsScriptsThatCannotStartAndGoesOn()
         {
             File.WriteAllText(Path.Combine(FDir, "tiny.sdml"), "<simulation name=\"x\"/>");
             writeScript("good.sdml", "2000/01/01", "2000/01/10");
-            File.WriteAllText(Path.Combine(FDir, "batch.s"), "tiny.sdml\ngood.sdml\n");
-            Assert.Contains("Invalid file tiny.sdml", runAusCmd("batch.s"));
+            File.WriteAllText(Path.Combine(FDir, "broken.sdml"), readFile("good.sdml").Replace("</simulation>", ""));
+            File.WriteAllText(Path.Combine(FDir, "batch.s"), "tiny.sdml\nbroken.sdml\ngood.sdml\n");
+            string output = runAusCmd("batch.s");
+            Assert.Contains("Invalid file tiny.sdml", output);
+            Assert.Contains("Exception caught in AusCmd.exe:startNextSimulation()", output);
             string log = readFile("batch.log");
             Assert.Contains("Invalid file tiny.sdml", log);
             Assert.Contains("good.sdml completed", log);
