@@ -53,7 +53,8 @@ namespace PIEngineInt
             FFullMsgs = fullMsgs;
         }
 
-        // Starts the run in the background and returns at once; the flag is not used by the stand-in.
+        // Throws for a script that is not well-formed XML, else starts the run in the background and returns
+        // at once; the flag is not used by the stand-in.
         public void beginProcessing(string script, bool flag)
         {
             XDocument.Parse(script);
