@@ -241,7 +241,7 @@ namespace AusCmd
                         Console.Write("End  : {0, 2}-{1, 2:d2}/{2, 2:d2}/{3, 4:d4}\n", FScriptCount + 1, dt.Day, dt.Month, dt.Year);
                     if (FScriptCount < FFileList.Count)
                     {
-                        Console.WriteLine(string.Format("\n{0, 6:f4} sec", (DateTime.Now.Ticks - FStartRun) / 10000000.0));
+                        Console.WriteLine(string.Format("\n{0, 6:f4} sec", (DateTime.Now.Ticks - FStartRun) / (double)TimeSpan.TicksPerSecond));
                         FLogWriter.WriteLine(FFileList[FScriptCount] + " completed: " + DateTime.Now.ToString());
                     }
                     FScriptCount++;
